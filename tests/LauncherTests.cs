@@ -37,8 +37,9 @@ public sealed class LauncherTests
             Assert.True(GameSetup.HasGame());
             Assert.Equal("GTA V Legacy: знайдено", window.On(setup => ((Label)Sandbox.Field(setup, "game")).Text));
         }
-        Assert.False(GameSetup.HasFiveM());
         Directory.CreateDirectory(Path.GetDirectoryName(fivem));
+        File.Delete(fivem);
+        Assert.False(GameSetup.HasFiveM());
         File.WriteAllText(fivem, "");
         Assert.True(GameSetup.HasFiveM());
         File.Delete(fivem);

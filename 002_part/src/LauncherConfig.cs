@@ -8,7 +8,7 @@ internal static class LauncherConfig
     internal const string Version = "0.6.1";
     internal const string LauncherFile = "CYDEZA UA Launcher.exe";
     internal const string Website = "https://roleplay-server.example/";
-    internal const string AccountOrigin = "https://gta5.roleplay-server.example/";
+    internal static readonly string AccountOrigin = Environment.GetEnvironmentVariable("CYDEZA_ACCOUNT_ORIGIN") ?? "https://gta5.roleplay-server.example/";
     internal const string GameAddress = "203.0.113.74:30120";
     internal const string FiveMDownload = "https://fivem.net/";
     internal const string InstallRegistryKey = @"Software\CYDEZA UA\GTA5 Launcher";

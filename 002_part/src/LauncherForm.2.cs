@@ -61,7 +61,7 @@ internal sealed class LauncherForm : Form
         Label name = CydezaTheme.Label("CYDEZA UA", new Rectangle(78, 15, 145, 29), new Font("Segoe UI", 16F, FontStyle.Bold), CydezaTheme.White);
         top.Controls.Add(name);
         top.Controls.Add(CydezaTheme.Label("GTA V ROLEPLAY", new Rectangle(80, 43, 150, 18), CydezaTheme.Small, CydezaTheme.Muted));
-        AddButton(top, "Сайт", ClientSize.Width - 409, 19, 91, 36, false, delegate(object sender, EventArgs args) { OpenLink("https://portal.example/"); });
+        AddButton(top, "Сайт", ClientSize.Width - 409, 19, 91, 36, false, delegate(object sender, EventArgs args) { OpenLink(LauncherConfig.Website); });
         updateButton = AddButton(top, "Оновлення", ClientSize.Width - 307, 19, 125, 36, false, delegate(object sender, EventArgs args) { ShowUpdates(); });
         AddButton(top, "Ігрові файли", ClientSize.Width - 171, 19, 145, 36, false, delegate(object sender, EventArgs args) { ShowGameSetup(); });
         Controls.Add(top);
@@ -402,7 +402,7 @@ internal sealed class LauncherForm : Form
         ticketBox.Text = result.ticket;
         // The connect link opens only after the copy succeeds. Otherwise the code is left selected
         // for manual copying.
-        if (CopyTicket()) OpenLink("fivem://connect/203.0.113.10:30120");
+        if (CopyTicket()) OpenLink("fivem://connect/" + LauncherConfig.GameAddress);
     }
 
     private bool CopyTicket()
