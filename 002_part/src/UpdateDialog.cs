@@ -52,7 +52,7 @@ internal sealed class UpdateDialog : Form
 
     private static Uri ReleaseUri(string name)
     {
-        return new Uri(new Uri("https://updates.example/"), "/launcher/releases/" + name);
+        return new Uri(new Uri(Environment.GetEnvironmentVariable("CYDEZA_RELEASE_ORIGIN") ?? "https://updates.example/"), "/launcher/releases/" + name);
     }
 
     internal static async Task<string> CheckNewVersion(CancellationToken cancel)
