@@ -50,7 +50,8 @@ internal sealed class GameSetup : Form
     }
 
     /// <summary>
-    /// The chosen game folder is kept under the launcher's own key, so it outlives a reinstall.
+    /// The chosen game folder is remembered per user under the launcher's own key, so it holds between
+    /// starts.
     /// </summary>
     private static string GameFolder()
     {
