@@ -54,6 +54,16 @@ public sealed class AccountTests
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(LauncherConfig.InstallRegistryKey)) key.SetValue("GameDirectory", game);
     }
 
+    private static void Register(Window<LauncherForm> window, string email, string password)
+    {
+        Press(window, "Зареєструватися");
+        Fill(window, "email", email);
+        Fill(window, "password", password);
+        Fill(window, "repeated", password);
+        Press(window, "Надіслати код");
+        Reach(window, AccountPage.ConfirmEmail, "Перевір пошту та папку «Спам».");
+    }
+
     private static void SignIn(Window<LauncherForm> window, string email, string password)
     {
         Fill(window, "email", email);
@@ -68,12 +78,7 @@ public sealed class AccountTests
         string email = NewEmail();
         using (var window = new Window<LauncherForm>(() => new LauncherForm()))
         {
-            Press(window, "Зареєструватися");
-            Fill(window, "email", email);
-            Fill(window, "password", "correct horse");
-            Fill(window, "repeated", "correct horse");
-            Press(window, "Надіслати код");
-            Reach(window, AccountPage.ConfirmEmail, "Перевір пошту та папку «Спам».");
+            Register(window, email, "correct horse");
             Sandbox.Mail(email);
             Press(window, "Повторити лист");
             Reach(window, AccountPage.ConfirmEmail, "Запит прийнято. Перевір пошту.");
@@ -156,12 +161,7 @@ public sealed class AccountTests
         string email = NewEmail();
         using (var window = new Window<LauncherForm>(() => new LauncherForm()))
         {
-            Press(window, "Зареєструватися");
-            Fill(window, "email", email);
-            Fill(window, "password", "not yet confirmed");
-            Fill(window, "repeated", "not yet confirmed");
-            Press(window, "Надіслати код");
-            Reach(window, AccountPage.ConfirmEmail, null);
+            Register(window, email, "not yet confirmed");
             Press(window, "До входу");
             Fill(window, "password", "not yet confirmed");
             Press(window, "Увійти");
