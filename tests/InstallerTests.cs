@@ -41,7 +41,7 @@ public sealed class InstallerTests
         File.WriteAllText(Path.Combine(unmarked, Launcher), "");
         Assert.Throws<IOException>(() => Sandbox.Call(Installer, null, "InstallPayload", unmarked, true));
         Assert.Equal("", File.ReadAllText(Path.Combine(unmarked, Launcher)));
-        foreach (string requested in new[] { "/tmp/games", "Games", @"C:\Games""", @"\\server\share", @"C:\" })
+        foreach (string requested in new[] { "/tmp/games", "Games", @"C:\Games""", @"\\server\share", @"C:\", "C:\\Ga\0mes" })
             Assert.Throws<IOException>(() => Sandbox.Call(Installer, null, "SafeFolder", requested));
     }
 }

@@ -71,7 +71,11 @@ internal static class Installer
             throw new IOException("Вибери папку на локальному диску.");
         // After GetFullPath and trimming, a drive root such as "C:\" becomes "C:" with length 2,
         // so it fails the next check. Any further colon is also refused.
-        string full = Path.GetFullPath(requested).TrimEnd(Path.DirectorySeparatorChar);
+        string full;
+        // A character no path may hold, or on Windows a colon past the drive, makes GetFullPath
+        // throw; that is refused as the check below refuses, not left to crash the setup window.
+        try { full = Path.GetFullPath(requested).TrimEnd(Path.DirectorySeparatorChar); }
+        catch (Exception error) when (error is ArgumentException || error is NotSupportedException) { throw new IOException("Вибери окрему папку для лаунчера."); }
         if (full.Length <= 3 || full.IndexOf(':', 2) >= 0)
             throw new IOException("Вибери окрему папку для лаунчера.");
         return full;
