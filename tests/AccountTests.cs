@@ -60,6 +60,8 @@ public sealed class AccountTests
         Fill(window, "email", email);
         Fill(window, "password", password);
         Fill(window, "repeated", password);
+        // Tab from the email field goes on to the password, not to the main button.
+        Assert.Equal("password", window.On(form => { form.SelectNextControl((Control)Sandbox.Field(form, "email"), true, true, true, false); return form.ActiveControl == Sandbox.Field(form, "password") ? "password" : form.ActiveControl?.Text; }));
         Press(window, "Надіслати код");
         Reach(window, AccountPage.ConfirmEmail, "Перевір пошту та папку «Спам».");
     }

@@ -213,8 +213,9 @@ internal sealed class LauncherForm : Form
             }
         }
         mainButton = AddButton(surface, action, 26, 368, 386, 43, true, async delegate(object sender, EventArgs args) { await Submit(); });
-        // On Home the main button is first in tab order. On other pages it comes after the fields.
-        mainButton.TabIndex = target == AccountPage.Home ? 0 : 3;
+        // On Home the main button is first in tab order. On other pages it shares the last field's
+        // tab index and, added later, follows it, before the page's other buttons.
+        mainButton.TabIndex = target == AccountPage.Home ? 0 : (repeated ?? password ?? code ?? email).Parent.TabIndex;
         AcceptButton = mainButton;
         feedback = CydezaTheme.Label("", new Rectangle(26, 334, 388, 32), CydezaTheme.Small, CydezaTheme.Success);
         surface.Controls.Add(feedback);
