@@ -193,7 +193,7 @@ internal static class Installer
             browse.Click += delegate { ChooseDirectory(); };
             open = new CheckBox { Text = "Запустити лаунчер після встановлення", Bounds = new Rectangle(28, 223, 460, 29),
                 ForeColor = Color.White, Checked = true }; Controls.Add(open);
-            status = TextAt("Версія 0.6.1", 28, 268, 547, 45, 10, false);
+            status = TextAt("Версія " + LauncherConfig.Version, 28, 268, 547, 45, 10, false);
             install = ButtonAt("Встановити", 28, 324, 237, true);
             install.Click += delegate { PerformInstall(); };
             Button close = ButtonAt("Закрити", 277, 324, 151, false);

@@ -71,7 +71,7 @@ internal sealed class LauncherForm : Form
         surface.TabIndex = 0;
         Controls.Add(surface);
 
-        appStatus = CydezaTheme.Label("CYDEZA UA · 0.6.1", new Rectangle(27, 612, ClientSize.Width - 55, 24), CydezaTheme.Small, CydezaTheme.Muted);
+        appStatus = CydezaTheme.Label("CYDEZA UA · " + LauncherConfig.Version, new Rectangle(27, 612, ClientSize.Width - 55, 24), CydezaTheme.Small, CydezaTheme.Muted);
         appStatus.BackColor = CydezaTheme.Back;
         Controls.Add(appStatus);
 

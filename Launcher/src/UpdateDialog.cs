@@ -37,7 +37,7 @@ internal sealed class UpdateDialog : Form
         BackColor = CydezaTheme.Surface;
 
         Controls.Add(CydezaTheme.Label("Оновлення", new Rectangle(26, 20, 472, 54), CydezaTheme.Title, CydezaTheme.White));
-        Controls.Add(CydezaTheme.Label("Встановлена версія 0.6.1", new Rectangle(26, 80, 470, 24), CydezaTheme.Normal, CydezaTheme.Muted));
+        Controls.Add(CydezaTheme.Label("Встановлена версія " + LauncherConfig.Version, new Rectangle(26, 80, 470, 24), CydezaTheme.Normal, CydezaTheme.Muted));
         status = CydezaTheme.Label("Перевіряємо реліз на сайті CYDEZA UA…", new Rectangle(26, 119, 480, 55), CydezaTheme.Normal, CydezaTheme.White);
         Controls.Add(status);
         progress = new ProgressBar { Bounds = new Rectangle(26, 186, 478, 16), Visible = false, Maximum = 100 };
@@ -66,7 +66,7 @@ internal sealed class UpdateDialog : Form
                 LauncherRelease release = await ReadRelease(client, cancel);
                 // A malformed version string throws FormatException or ArgumentException. The
                 // catch below turns that into "no update".
-                return new Version(release.version).CompareTo(new Version("0.6.1")) > 0 ? release.version : null;
+                return new Version(release.version).CompareTo(new Version(LauncherConfig.Version)) > 0 ? release.version : null;
             }
             catch (Exception ex)
             {
@@ -107,7 +107,7 @@ internal sealed class UpdateDialog : Form
                 available = await ReadRelease(network, stop.Token);
                 // Clearing available on an equal or older version makes the next click check
                 // again.
-                if (new Version(available.version).CompareTo(new Version("0.6.1")) <= 0)
+                if (new Version(available.version).CompareTo(new Version(LauncherConfig.Version)) <= 0)
                 {
                     available = null;
                     status.Text = "У тебе актуальна версія лаунчера.";
